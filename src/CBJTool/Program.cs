@@ -37,9 +37,12 @@ namespace CBJTool {
 						case "e":
 							_arg_extract = true;
 							break;
+						case "l":
+							_arg_list = true;
+							break;
 						case "i":
 							i++;
-							_arg_ifn = args[i];
+							_arg_ifn = Path.TrimEndingDirectorySeparator(args[i]);
 							break;
 						case "o":
 							i++;
@@ -121,6 +124,23 @@ namespace CBJTool {
 						Console.WriteLine("展開開始");
 						CBJIO.ExtractFiles(_arg_ifn, _arg_ofn, tw);
 						Console.WriteLine("展開完了");
+					}
+
+					// 一覧
+					if ( _arg_list ) {
+						Console.WriteLine("一覧処理");
+						Console.WriteLine(string.Format("入力元：{0}", _arg_ifn));
+
+						BFPK_VolumeHeader	vh = CBJIO.LoadVolumeHeader(_arg_ifn, tw);
+						if ( vh == null ) {
+							Console.WriteLine("ヘッダー読込失敗");
+						} else {
+							int	ecnt = 0;
+							foreach ( BFPK_FileEntry fe in vh.Entries ) {
+								ecnt++;
+								Console.WriteLine( string.Format("{1:d4}-{0} ({2:###,###,##0})", fe.Name, ecnt, fe.FileSize));
+							}
+						}
 					}
 
 				}
