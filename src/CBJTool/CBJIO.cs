@@ -230,13 +230,13 @@ namespace CBJTool {
 
 						InflaterInputStream iis = new InflaterInputStream(bfn_fs, new Inflater());
 						CopyStream(iis, ofs, fe.FileSize);
-						if ( fe.FileSize != ofs.Position ) {
-							tw.WriteLine( string.Format("エラー：サイズ不一致 {0:###,###,##0}", ofs.Position) );
-							errcnt++;
-						}
 
 					} else {
 						CopyStream(bfn_fs, ofs, sz);
+					}
+					if ( fe.FileSize != ofs.Position ) {
+						tw.WriteLine( string.Format("エラー：サイズ不一致 {0:###,###,##0}", ofs.Position) );
+						errcnt++;
 					}
 				} catch ( Exception e ) {
 					tw.WriteLine("展開エラー:" + e.Message);
@@ -289,9 +289,12 @@ namespace CBJTool {
 				if ( length < 4096 ) {
 					buffer = new byte[length];
 				}
-				input.Read(buffer, 0, buffer.Length);
-				output.Write(buffer, 0, buffer.Length);
-				length -= (uint)buffer.Length;
+				int len = input.Read(buffer, 0, buffer.Length);
+				if ( len <= 0 ) {
+					break;
+				}
+				output.Write(buffer, 0, len);
+				length -= (uint)len;
 			}
 		}
 

@@ -90,6 +90,19 @@ namespace CBJTool.Tests {
 		}
 
 		[Fact]
+		public void ExtractReportsTruncatedArchive() {
+			string	fn = WriteArchive(("a.txt", "good"));
+			using ( FileStream fs = new FileStream(fn, FileMode.Open) ) {
+				fs.SetLength(fs.Length - 2);
+			}
+
+			string	output = Run("-e", "-i", fn, "-o", Path.Combine(_tmp, "out"));
+
+			Assert.Contains("エラー：サイズ不一致 2", output);
+			Assert.Equal("go", File.ReadAllText(Path.Combine(_tmp, "out", "test", "a.txt")));
+		}
+
+		[Fact]
 		public void ListShowsEntriesAndWritesNothing() {
 			string	fn = WriteArchive(("a.txt", "hello"), ("sub/b.txt", "hi"));
 
