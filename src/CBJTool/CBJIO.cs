@@ -115,7 +115,7 @@ namespace CBJTool {
 					MemoryStream		tmp = new MemoryStream();
 
 					// DeflaterStream作成
-					DeflaterOutputStream	dos	= new DeflaterOutputStream(tmp, new Deflater(-1));
+					DeflaterOutputStream	dos	= new DeflaterOutputStream(tmp, new Deflater(Deflater.DEFAULT_COMPRESSION));
 
 					// ファイル出力
 					CopyStream(ifs, dos, (uint)ifs.Length);
