@@ -153,17 +153,17 @@ namespace CBJTool {
 
 				// ヘッダー出力
 				ofs.Position = 0;
-				BinaryWriter	ofs2 = new BinaryWriter(ofs);
+				BinaryWriter	bw = new BinaryWriter(ofs);
 
 				// ヘッダー出力
-				ofs2.Write( Encoding.ASCII.GetBytes("BFPK"), 0, 4 );
-				ofs2.Write( Convert.ToUInt32(vh.Compressed) );
-				ofs2.Write(vh.Count);
+				bw.Write( Encoding.ASCII.GetBytes("BFPK"), 0, 4 );
+				bw.Write( Convert.ToUInt32(vh.Compressed) );
+				bw.Write(vh.Count);
 				foreach ( BFPK_FileEntry fe in vh.Entries ) {
-					ofs2.Write( fe.NameLength );
-					ofs2.Write( Encoding.UTF8.GetBytes(fe.Name), 0, (int)fe.NameLength );
-					ofs2.Write( fe.FileSize );
-					ofs2.Write( fe.DataOffset );
+					bw.Write( fe.NameLength );
+					bw.Write( Encoding.UTF8.GetBytes(fe.Name), 0, (int)fe.NameLength );
+					bw.Write( fe.FileSize );
+					bw.Write( fe.DataOffset );
 				}
 
 				// 出力ファイルクローズ
