@@ -138,10 +138,10 @@ namespace CBJTool {
 					ifs.Close();
 
 					// 経過表示
-					if ( p < ((double)cnt / (double)fl.Length * 100) ) {
-						tw.WriteLine( Convert.ToInt32((double)cnt / (double)fl.Length * 100).ToString("d2") + "%");
+					if ( p < ((double)cnt / fl.Length * 100) ) {
+						tw.WriteLine( Convert.ToInt32((double)cnt / fl.Length * 100).ToString("d2") + "%");
 						p+=5;
-						if ( p < ((float)cnt / (float)vh.Entries.Length) ) {
+						if ( p < ((float)cnt / vh.Entries.Length) ) {
 							tw.WriteLine(string.Format("{0:d2}%",p));
 							p+=5;
 						}
